@@ -74,8 +74,8 @@ namespace NetSleep_Server
         {
             string title = "Message from Client - NetSleep";
             int resp = 0;
-            int titleLength = title.Length * 2;
-            int messageLength = message.Length * 2;
+            int titleLength = title.Length;
+            int messageLength = message.Length;
             int sessionId = WTSGetActiveConsoleSessionId();
 
             WTSSendMessage(

@@ -7,13 +7,12 @@ int WTSGetActiveConsoleSessionId(void)
 	return 1;
 }
 
-/* The lengths are not used: the service passes twice the string's length, so the strings are
- * printed up to their NUL. */
+/* Each string is printed up to its NUL, with the length in bytes that the service passed for it. */
 int WTSSendMessage(void *hServer, int sessionId, const char *pTitle, unsigned titleLength,
 	const char *pMessage, unsigned messageLength, unsigned style, unsigned timeout,
 	unsigned *pResponse, int bWait)
 {
-	printf("WTSSendMessage %d %s: %s\n", sessionId, pTitle, pMessage);
+	printf("WTSSendMessage %d %s (%u): %s (%u)\n", sessionId, pTitle, titleLength, pMessage, messageLength);
 	fflush(stdout);
 	return 1;
 }

@@ -16,7 +16,7 @@ namespace NetSleep_Server.Tests
         public void MessageIsSentToTheConsoleSession()
         {
             using var service = new RunningService().Ready();
-            AssertRuns(service, "MESSAGE:hello", "Showing message received: hello", "WTSSendMessage 1 Message from Client - NetSleep: hello");
+            AssertRuns(service, "MESSAGE:hello", "Showing message received: hello", "WTSSendMessage 1 Message from Client - NetSleep (30): hello (5)");
         }
 
         [Fact]
