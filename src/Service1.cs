@@ -269,7 +269,7 @@ namespace NetSleep_Server
                     WriteLog($"Exiting service.");
                     // The service is stopped through the service controller before the process
                     // exits, so the exit is recorded as a stop.
-                    Process.Start("net", "stop NetSleepServerService"); // Stop the service to prevent service failure on exit
+                    Process.Start("net", "stop NetSleepServerService").WaitForExit(); // Stop the service to prevent service failure on exit
                     Environment.Exit(0);
                 }
                 else if (message == "SHUTDOWN")

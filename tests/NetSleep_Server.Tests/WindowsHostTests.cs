@@ -52,6 +52,7 @@ namespace NetSleep_Server.Tests
             Assert.Equal(0, service.Process.ExitCode);
             RunningService.Eventually(() => service.Log, "Exiting service.");
             RunningService.Eventually(() => service.Output, "net stop NetSleepServerService");
+            RunningService.Eventually(() => service.Log, "Service stopping");
         }
     }
 }
