@@ -74,17 +74,15 @@ namespace NetSleep_Server
         {
             string title = "Message from Client - NetSleep";
             int resp = 0;
-            int titleLength = title.Length;
-            int messageLength = message.Length;
             int sessionId = WTSGetActiveConsoleSessionId();
 
             WTSSendMessage(
                 IntPtr.Zero,
                 sessionId,
                 title,
-                titleLength,
+                title.Length,
                 message,
-                messageLength,
+                message.Length,
                 0,
                 0,
                 out resp,
