@@ -339,9 +339,8 @@ namespace NetSleep_Server
                                 byte[] responseBytes = Encoding.UTF8.GetBytes(response);
                                 udpClient.Send(responseBytes, responseBytes.Length, remoteEP);
                             }
-                            catch (SocketException ex)
+                            catch (SocketException)
                             {
-                                var err = ex.SocketErrorCode;
                             }
                             catch (Exception ex)
                             {
